@@ -221,6 +221,8 @@ namespace ZennoRix.Communication
             try
             {
                 System.Threading.Monitor.Enter((object)_obj);
+                // Any device this instance holds is closed first, so _handle tells this open's outcome.
+                close();
                 // The string gets an explicit '\0' before encoding because the driver reads the
                 // serial as a C string; the copy takes serial.Length bytes, so for "A2" three
                 // bytes are written: 'A', '2', 0.
@@ -283,8 +285,7 @@ namespace ZennoRix.Communication
                     }
                 }
 
-                // Success is judged by _handle, not by ftStatus, so a failed open after an earlier
-                // successful one still reports true with the old handle.
+                // Success is judged by _handle, which close() above cleared.
                 if (_handle != 0)
                 {
                     _connected = true;
