@@ -278,7 +278,7 @@ namespace ZennoRix.Communication
                         // same thread, so this does not block.
                         flush();
                     }
-                    catch (CommDiscoverException e)
+                    catch (CommException e)
                     {
                         close();
                         throw e;
@@ -365,15 +365,16 @@ namespace ZennoRix.Communication
                 if (_handle == 0)
                     throw new CommClosedException();
 
-                // The shared 3000-byte buffer is filled before the lock is taken; a packet longer
-                // than 3000 bytes makes Marshal.Copy throw, and a null packet throws before any
-                // write.
-                Marshal.Copy(a_packet, 0, _p_buffer2, a_packet.Length);
+                // The shared 3000-byte buffer is filled under the lock; a packet longer than 3000
+                // bytes or a null packet throws before any write.
+                if (a_packet.Length > 3000)
+                    throw new ArgumentOutOfRangeException(nameof(a_packet));
                 uint writeSize = 0;
                 try
                 {
                     System.Threading.Monitor.Enter((object)_obj);
 
+                        Marshal.Copy(a_packet, 0, _p_buffer2, a_packet.Length);
                         if ((ftStatus = FT_Write(_handle, _p_buffer2, (uint)a_packet.Length, ref writeSize))
                         != FT_STATUS.FT_OK)
                             throw new CommException(
@@ -404,7 +405,9 @@ namespace ZennoRix.Communication
         public byte[] read(uint aSize)
         {
             // The requested size is kept in _read_len and reused by later calls to the
-            // parameterless read().
+            // parameterless read(); a size above the 3000-byte receive buffer is refused.
+            if (aSize > 3000)
+                throw new ArgumentOutOfRangeException(nameof(aSize));
             _read_len = aSize;
             return read();
         }
@@ -427,11 +430,17 @@ namespace ZennoRix.Communication
                 try
                 {
                     System.Threading.Monitor.Enter((object)_obj);
-                    // Reads into the shared 3000-byte buffer; _read_len above 3000 would write
-                    // past it.
+                    // Reads into the shared 3000-byte buffer, which read(uint) keeps _read_len
+                    // within.
                     if (FT_Read(_handle, _p_buffer, _read_len, ref read_len)
                         != FT_STATUS.FT_OK)
                         throw new CommRutimeErrException();
+
+                    data = new byte[(int)read_len];
+
+                    // Copied before the lock is released, so another thread reading at the same
+                    // time cannot overwrite _p_buffer first.
+                    Marshal.Copy(_p_buffer, data, 0, (int)read_len);
                 }
                 finally
                 {
@@ -442,12 +451,6 @@ namespace ZennoRix.Communication
                 // than a short result.
                 if (read_len != _read_len)
                     throw new CommRutimeErrException();
-
-                data = new byte[(int)read_len];
-
-                // The copy happens after the lock is released, so another thread reading at the
-                // same time may overwrite _p_buffer first.
-                Marshal.Copy(_p_buffer, data, 0, (int)read_len);
 
                 return data;
             }

@@ -58,6 +58,13 @@ public class CommFTDITests : IDisposable
 		m_ftdi.send( new byte[] { 8 } );
 		m_ftdi.flush();
 		Assert.Null( m_ftdi.read( 1 ));
+		
+		// Neither goes past the 3000-byte buffers, even with the whole reply queued.
+		m_ftdi.send( new byte[3000] );
+		m_ftdi.send( new byte[] { 9 } );
+		Assert.Throws<ArgumentOutOfRangeException>( () => m_ftdi.read( 3001 ));
+		Assert.Throws<ArgumentOutOfRangeException>( () => m_ftdi.send( new byte[3001] ));
+		Assert.True( m_ftdi.Connected );
 	}
 	
 	[Fact]
