@@ -181,7 +181,6 @@ namespace ZennoRix.Communication
 
         public uint Handle
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
                 return _handle;
@@ -208,14 +207,12 @@ namespace ZennoRix.Communication
 
         public bool Connected
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
                 return _connected;
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool open(string serial_str)
         {
             try
@@ -303,7 +300,6 @@ namespace ZennoRix.Communication
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void close()
         {
             try
@@ -324,7 +320,6 @@ namespace ZennoRix.Communication
             _connected = false;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void flush()
         {
             FT_STATUS ftStatus;
@@ -355,7 +350,6 @@ namespace ZennoRix.Communication
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void send(byte[] a_packet)
         {
             FT_STATUS ftStatus;
@@ -401,7 +395,6 @@ namespace ZennoRix.Communication
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public byte[] read(uint aSize)
         {
             // The requested size is kept in _read_len and reused by later calls to the
@@ -412,7 +405,6 @@ namespace ZennoRix.Communication
             return read();
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public byte[] read()
         {
             if (_handle == 0)
@@ -458,7 +450,6 @@ namespace ZennoRix.Communication
             return null;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private UInt32 ioGetRXQueueSize()
         {
             uint amount_in_queue = 0;
@@ -484,7 +475,6 @@ namespace ZennoRix.Communication
             return amount_in_queue;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string[] GetPorts()
         {
             // Stays empty if the device list cannot be built.
@@ -560,28 +550,23 @@ namespace ZennoRix.Communication
             return ports;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void set_read_timeout(int a_to_ms)
         {
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void set_write_timeout(int a_to_ms)
         {
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void set_pack_checker(IPacketChecker a_checker)
         {
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public byte[] send_and_read(byte[] a_packet)
         {
             return null;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public CommFTDI()
         {
             _handle = 0;
