@@ -202,7 +202,7 @@ namespace ZennoRix.Communication
         /// One lock shared by all instances, so calls on different devices serialise against each
         /// other.
         /// </summary>
-        private static object _obj;
+        private static object _lock;
         private bool _connected;
 
         public bool Connected
@@ -217,7 +217,7 @@ namespace ZennoRix.Communication
         {
             try
             {
-                System.Threading.Monitor.Enter((object)_obj);
+                System.Threading.Monitor.Enter(_lock);
                 // Any device this instance holds is closed first, so _handle tells this open's outcome.
                 close();
                 // The string gets an explicit '\0' before encoding because the driver reads the
@@ -296,7 +296,7 @@ namespace ZennoRix.Communication
             }
             finally
             {
-                System.Threading.Monitor.Exit(_obj);
+                System.Threading.Monitor.Exit(_lock);
             }
         }
 
@@ -304,7 +304,7 @@ namespace ZennoRix.Communication
         {
             try
             {
-                System.Threading.Monitor.Enter((object)_obj);
+                System.Threading.Monitor.Enter(_lock);
 
                 // The handle is cleared only when FT_Close succeeds; on failure it stays non-zero
                 // while _connected still becomes false below.
@@ -313,7 +313,7 @@ namespace ZennoRix.Communication
             }
             finally
             {
-                System.Threading.Monitor.Exit(_obj);
+                System.Threading.Monitor.Exit(_lock);
             }
 
             // Written outside the lock.
@@ -331,7 +331,7 @@ namespace ZennoRix.Communication
 
             try
             {
-                System.Threading.Monitor.Enter((object)_obj);
+                System.Threading.Monitor.Enter(_lock);
 
 
                     // Mask 1 purges only the receive side; a purge failure closes the device
@@ -346,7 +346,7 @@ namespace ZennoRix.Communication
             }
             finally
             {
-                System.Threading.Monitor.Exit(_obj);
+                System.Threading.Monitor.Exit(_lock);
             }
         }
 
@@ -366,7 +366,7 @@ namespace ZennoRix.Communication
                 uint writeSize = 0;
                 try
                 {
-                    System.Threading.Monitor.Enter((object)_obj);
+                    System.Threading.Monitor.Enter(_lock);
 
                         Marshal.Copy(a_packet, 0, _p_buffer2, a_packet.Length);
                         if ((ftStatus = FT_Write(_handle, _p_buffer2, (uint)a_packet.Length, ref writeSize))
@@ -378,7 +378,7 @@ namespace ZennoRix.Communication
                 }
                 finally
                 {
-                    System.Threading.Monitor.Exit(_obj);
+                    System.Threading.Monitor.Exit(_lock);
                 }			
 
                 // A short write is treated as a failure; ftStatus here is FT_OK, so the message
@@ -421,7 +421,7 @@ namespace ZennoRix.Communication
 
                 try
                 {
-                    System.Threading.Monitor.Enter((object)_obj);
+                    System.Threading.Monitor.Enter(_lock);
                     // Reads into the shared 3000-byte buffer, which read(uint) keeps _read_len
                     // within.
                     if (FT_Read(_handle, _p_buffer, _read_len, ref read_len)
@@ -436,7 +436,7 @@ namespace ZennoRix.Communication
                 }
                 finally
                 {
-                    System.Threading.Monitor.Exit(_obj);
+                    System.Threading.Monitor.Exit(_lock);
                 }
 
                 // Fewer bytes than requested, e.g. after a read timeout, is a runtime error rather
@@ -461,7 +461,7 @@ namespace ZennoRix.Communication
 
             try
             {
-                System.Threading.Monitor.Enter((object)_obj);
+                System.Threading.Monitor.Enter(_lock);
                 // A status failure reads as an empty queue, so read() returns null instead of
                 // throwing.
                 if (FT_GetStatus(_handle, ref amount_in_queue, ref amount_in_tx_queue, ref event_status) != FT_STATUS.FT_OK)
@@ -469,7 +469,7 @@ namespace ZennoRix.Communication
             }
             finally
             {
-                System.Threading.Monitor.Exit(_obj);
+                System.Threading.Monitor.Exit(_lock);
             }
 
             return amount_in_queue;
@@ -487,7 +487,7 @@ namespace ZennoRix.Communication
 
             try
             {
-                System.Threading.Monitor.Enter((object)_obj);
+                System.Threading.Monitor.Enter(_lock);
 
                 FT_STATUS ftStatus;
 
@@ -541,7 +541,7 @@ namespace ZennoRix.Communication
             }
             finally
             {
-                System.Threading.Monitor.Exit(_obj);
+                System.Threading.Monitor.Exit(_lock);
             }
 
             // For 3 devices of which 1 matches, ports shrinks from length 3 to 1.
@@ -579,7 +579,7 @@ namespace ZennoRix.Communication
         static CommFTDI()
         {
             // Created once per process, before any instance touches it.
-            _obj = new object();
+            _lock = new object();
         }
 
     };
