@@ -188,14 +188,13 @@ namespace ZennoRix.Communication
         }
         
         /// <summary>
-        /// Receive buffer of 3000 bytes, allocated once in the constructor and never freed in the
-        /// shown code.
+        /// Receive buffer of 3000 bytes, allocated once in the constructor and never freed.
         /// </summary>
-        private IntPtr _p_buffer;
+        private IntPtr _p_read_buffer;
         /// <summary>
-        /// Transmit buffer of 3000 bytes, same lifetime as _p_buffer.
+        /// Transmit buffer of 3000 bytes, same lifetime as _p_read_buffer.
         /// </summary>
-        private IntPtr _p_buffer2;
+        private IntPtr _p_write_buffer;
         private uint _handle;
         private uint _read_len;
         /// <summary>
@@ -368,8 +367,8 @@ namespace ZennoRix.Communication
                 {
                     System.Threading.Monitor.Enter(_lock);
 
-                        Marshal.Copy(a_packet, 0, _p_buffer2, a_packet.Length);
-                        if ((ftStatus = FT_Write(_handle, _p_buffer2, (uint)a_packet.Length, ref writeSize))
+                        Marshal.Copy(a_packet, 0, _p_write_buffer, a_packet.Length);
+                        if ((ftStatus = FT_Write(_handle, _p_write_buffer, (uint)a_packet.Length, ref writeSize))
                         != FT_STATUS.FT_OK)
                             throw new CommException(
                                     String.Format("Send Comm failed: WriteFile: {0}!", ftStatus)
@@ -424,15 +423,15 @@ namespace ZennoRix.Communication
                     System.Threading.Monitor.Enter(_lock);
                     // Reads into the shared 3000-byte buffer, which read(uint) keeps _read_len
                     // within.
-                    if (FT_Read(_handle, _p_buffer, _read_len, ref read_len)
+                    if (FT_Read(_handle, _p_read_buffer, _read_len, ref read_len)
                         != FT_STATUS.FT_OK)
                         throw new CommRutimeErrException();
 
                     data = new byte[(int)read_len];
 
                     // Copied before the lock is released, so another thread reading at the same
-                    // time cannot overwrite _p_buffer first.
-                    Marshal.Copy(_p_buffer, data, 0, (int)read_len);
+                    // time cannot overwrite _p_read_buffer first.
+                    Marshal.Copy(_p_read_buffer, data, 0, (int)read_len);
                 }
                 finally
                 {
@@ -572,8 +571,8 @@ namespace ZennoRix.Communication
             _handle = 0;
 
             // Both buffers fix the largest packet and reply at 3000 bytes.
-            _p_buffer = Marshal.AllocHGlobal(3000);
-            _p_buffer2 = Marshal.AllocHGlobal(3000);
+            _p_read_buffer = Marshal.AllocHGlobal(3000);
+            _p_write_buffer = Marshal.AllocHGlobal(3000);
         }
 
         static CommFTDI()
