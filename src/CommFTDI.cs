@@ -427,7 +427,7 @@ namespace ZennoRix.Communication
                         != FT_STATUS.FT_OK)
                         throw new CommRutimeErrException();
 
-                    data = new byte[(int)read_len];
+                    data = new byte[read_len];
 
                     // Copied before the lock is released, so another thread reading at the same
                     // time cannot overwrite _p_read_buffer first.
